@@ -18,6 +18,22 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
     /// </summary>
     public class HostedServiceManagementGateway : IHostedServiceManagement
     {
+        private readonly string managementApiBaseAddress;
+
+        public HostedServiceManagementGateway()
+            : this("https://management.core.windows.net")
+        {
+        }
+
+        /// <summary>
+        /// The base address is the management API's scheme, host and port, such as
+        /// "https://127.0.0.1:8443", with no trailing slash.
+        /// </summary>
+        public HostedServiceManagementGateway(string managementApiBaseAddress)
+        {
+            this.managementApiBaseAddress = managementApiBaseAddress;
+        }
+
         /// <summary>
         /// Makes one list call and then one detail call per hosted service, so the request count
         /// grows with the number of services.
@@ -25,8 +41,8 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
         public IEnumerable<HostedService> GetHostedServicesForSubscription(string subscriptionId, string certificateThumbprint)
         {
             Trace.WriteLine("GetHostedServicesForSubscription called.", "System");
-            var managementApiUri = String.Format("https://management.core.windows.net/{0}/services/hostedservices",
-                subscriptionId);
+            var managementApiUri = String.Format("{0}/{1}/services/hostedservices",
+                managementApiBaseAddress, subscriptionId);
             var request = createManagementApiRequest(managementApiUri, certificateThumbprint, "GET");
             var responseStream = getResponse(request);
             var responseAsXml = loadResponseStreamIntoXml(responseStream);
@@ -56,8 +72,8 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
         {
             var managementApiUri =
                 String.Format(
-                    "https://management.core.windows.net/{0}/services/hostedservices/{1}/deploymentslots/{2}/?comp=status",
-                    subscriptionId, hostedServiceName, slot);
+                    "{0}/{1}/services/hostedservices/{2}/deploymentslots/{3}/?comp=status",
+                    managementApiBaseAddress, subscriptionId, hostedServiceName, slot);
 
             var request = createManagementApiRequest(managementApiUri, certificateThumbprint, "POST");
 
@@ -86,8 +102,8 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
         {
             var managementApiUri =
                 String.Format(
-                    "https://management.core.windows.net/{0}/services/hostedservices/{1}/deploymentslots/{2}",
-                    subscriptionId, hostedServiceName, slot);
+                    "{0}/{1}/services/hostedservices/{2}/deploymentslots/{3}",
+                    managementApiBaseAddress, subscriptionId, hostedServiceName, slot);
             var request = createManagementApiRequest(managementApiUri, certificateThumbprint, "DELETE");
             getResponse(request);
         }
@@ -159,8 +175,8 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
 
         private HostedServiceOperationStatus getOperationStatus(string subscriptionId, string certificateThumbprint, string operationId)
         {
-            var managementApiUri = String.Format("https://management.core.windows.net/{0}/operations/{1}",
-                subscriptionId, operationId);
+            var managementApiUri = String.Format("{0}/{1}/operations/{2}",
+                managementApiBaseAddress, subscriptionId, operationId);
             var request = createManagementApiRequest(managementApiUri, certificateThumbprint, "GET");
             // This bypasses getResponse, so a 403 here is not turned into a SecurityException.
             var response = (HttpWebResponse)request.GetResponse();
