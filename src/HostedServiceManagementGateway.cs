@@ -92,10 +92,12 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
                 writer.Write(xmlToSuspendDeployment);
             }
             
-            var response = getResponse(request);
-            // The request ID header is the operation ID that the operations endpoint is later
-            // polled with.
-            return response.Headers["x-ms-request-id"];
+            using (var response = getResponse(request))
+            {
+                // The request ID header is the operation ID that the operations endpoint is later
+                // polled with.
+                return response.Headers["x-ms-request-id"];
+            }
         }
 
         private void deleteHostedServiceDeployment(string subscriptionId, string certificateThumbprint, string hostedServiceName, string slot)
@@ -105,7 +107,7 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
                     "{0}/{1}/services/hostedservices/{2}/deploymentslots/{3}",
                     managementApiBaseAddress, subscriptionId, hostedServiceName, slot);
             var request = createManagementApiRequest(managementApiUri, certificateThumbprint, "DELETE");
-            getResponse(request);
+            getResponse(request).Close();
         }
 
         private void waitForOperationToComplete(string subscriptionId, string certificateThumbprint, string operationId)
@@ -168,9 +170,11 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
 
         private XDocument loadResponseStreamIntoXml(HttpWebResponse response)
         {
-            Stream responseStream = response.GetResponseStream();
-            var responseAsXml = XDocument.Load(new StreamReader(responseStream));
-            return responseAsXml;
+            using (Stream responseStream = response.GetResponseStream())
+            {
+                var responseAsXml = XDocument.Load(new StreamReader(responseStream));
+                return responseAsXml;
+            }
         }
 
         private HostedServiceOperationStatus getOperationStatus(string subscriptionId, string certificateThumbprint, string operationId)
