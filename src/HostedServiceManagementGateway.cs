@@ -44,11 +44,11 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
             var managementApiUri = String.Format("{0}/{1}/services/hostedservices",
                 managementApiBaseAddress, subscriptionId);
             var request = createManagementApiRequest(managementApiUri, certificateThumbprint, "GET");
-            var responseStream = getResponse(request);
-            var responseAsXml = loadResponseStreamIntoXml(responseStream);
+            var response = getResponse(request);
+            var responseAsXml = loadResponseStreamIntoXml(response);
             var hostedServiceResponseMapper = new HostedServiceListResponseMapper();
-            var hostedServices = hostedServiceResponseMapper.MapToEntity(responseAsXml);
-            var hostedServiceObjects = from serviceUrl in hostedServices
+            var hostedServiceUrls = hostedServiceResponseMapper.MapToEntity(responseAsXml);
+            var hostedServiceObjects = from serviceUrl in hostedServiceUrls
                                        select getHostedServiceProperties(serviceUrl, certificateThumbprint);
             // ToList forces every detail request to run now, so network and certificate errors
             // surface here rather than when the caller enumerates.

@@ -14,8 +14,8 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices.ResponseToEntityMappers
         public IEnumerable<string> MapToEntity(XDocument responseXml)
         {
             XNamespace azureNamespace = XNamespace.Get("http://schemas.microsoft.com/windowsazure");
-            var hostedServices = responseXml.Descendants(azureNamespace + "HostedService").Select(serviceElement => serviceElement.Element(azureNamespace + "Url").Value);
-            return hostedServices;
+            var hostedServiceUrls = responseXml.Descendants(azureNamespace + "HostedService").Select(serviceElement => serviceElement.Element(azureNamespace + "Url").Value);
+            return hostedServiceUrls;
         }
     }
 }
