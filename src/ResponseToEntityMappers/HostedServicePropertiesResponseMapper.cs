@@ -19,13 +19,13 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices.ResponseToEntityMappers
                 var managementUri = new Uri(serviceElement.Element(azureNamespace + "Url").Value);
                 // The deployment query is lazy, so the label decoding and element lookups run only
                 // when Deployments is enumerated.
-                var deployments = from deploymentElements in serviceElement.Descendants(azureNamespace + "Deployment")
+                var deployments = from deploymentElement in serviceElement.Descendants(azureNamespace + "Deployment")
                                   select new Deployment(
-                                      deploymentElements.Element(azureNamespace + "DeploymentSlot").Value,
-                                      tryGetXElementValueAsUri(deploymentElements.Element(azureNamespace + "Url")),
-                                       DecodeBase64String(deploymentElements.Element(azureNamespace + "Label").Value),
-                                      deploymentElements.Element(azureNamespace + "Status").Value,
-                                      serviceElement.Element(azureNamespace + "ServiceName").Value
+                                      deploymentElement.Element(azureNamespace + "DeploymentSlot").Value,
+                                      tryGetXElementValueAsUri(deploymentElement.Element(azureNamespace + "Url")),
+                                      DecodeBase64String(deploymentElement.Element(azureNamespace + "Label").Value),
+                                      deploymentElement.Element(azureNamespace + "Status").Value,
+                                      serviceName
                                       );
 
                 return new HostedService(serviceName, managementUri, deployments);
