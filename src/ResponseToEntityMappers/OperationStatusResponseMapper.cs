@@ -29,10 +29,10 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices.ResponseToEntityMappers
                 // The error details are read only on failure, because the Error element is
                 // expected only then.
                 var error = responseXml.Descendants(azureNamespace + "Error")
-                    .Select(operationElement =>
+                    .Select(errorElement =>
                                 {
-                                    string errorCode = operationElement.Element(azureNamespace + "Code").Value;
-                                    string errorMessage = operationElement.Element(azureNamespace + "Message").Value;
+                                    string errorCode = errorElement.Element(azureNamespace + "Code").Value;
+                                    string errorMessage = errorElement.Element(azureNamespace + "Message").Value;
                                     return new { Code = errorCode, Message = errorMessage };
                                 }).First();
                 // A WebException is used so that the failure surfaces the same way as a failed
