@@ -63,7 +63,7 @@ namespace IxmeTec.Cloud.Monitoring.HostedServices
         {
             var operationId = suspendHostedServiceDeployment(subscriptionId, certificateThumbprint, hostedServiceName, slot);
             waitForOperationToComplete(subscriptionId, certificateThumbprint, operationId);
-            Trace.WriteLine(String.Format("Operation completed! {0}", DateTime.Now.ToString()));
+            Trace.WriteLine(String.Format("Operation completed! {0}", DateTime.Now));
             deleteHostedServiceDeployment(subscriptionId, certificateThumbprint, hostedServiceName, slot);            
         }
 
